@@ -73,8 +73,8 @@ namespace IOGConcurrentCollectionTest
             for ( int i = 0; i < numThreads1; i++ )
                 testThreads1[i].Abort();
 
-            thread2.Abort();
-            thread3.Abort();
+            testThread2.Abort();
+            testThread3.Abort();
 
             for ( int i = 0; i < numThreads2; i++ )
                 testThreads2[i].Abort();
