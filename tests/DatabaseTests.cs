@@ -32,6 +32,10 @@ namespace Tests
             var ids = Ids(ctx);
             Assert.True(ids.Distinct().Count() == ids.Count && ids.Count > 20);
             Assert.Equal(ids, Ids(new Context(typeof(IDataModel), null, new IndexedFileStorage(stream, 256, true))));
+
+            // Main as started, with Enter already pressed: it must stop its workers and return.
+            Console.SetIn(new StringReader(Environment.NewLine));
+            typeof(IOGTestThread).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] });
         }
 
         [Fact]
