@@ -34,9 +34,9 @@ namespace IOGConcurrentCollectionTest
             var testThreads1 = new IOGTestThread[numThreads1];
             var threads1 = new Thread[numThreads1];
 
-            int numThreads2 = 2;
-            var testThreads2 = new IOGTestThread[numThreads2];
-            var threads2 = new Thread[numThreads2];
+            int numThreads4 = 2;
+            var testThreads4 = new IOGTestThread[numThreads4];
+            var threads4 = new Thread[numThreads4];
 
             // Passing i as the offset and the thread count as the step gives each writer its own
             // set of ids.
@@ -44,8 +44,8 @@ namespace IOGConcurrentCollectionTest
                 testThreads1[i] = new IOGTestThread1( ctx, i, numThreads1 );
             var testThread2 = new IOGTestThread2( ctx );
             var testThread3 = new IOGTestThread3( ctx );
-            for ( int i=0;i<numThreads2;i++ )
-                testThreads2[i] = new IOGTestThread4( ctx );
+            for ( int i=0;i<numThreads4;i++ )
+                testThreads4[i] = new IOGTestThread4( ctx );
 
             for( int i=0;i<numThreads1;i++ )
                 threads1[i] = new Thread( testThreads1[i].Execute );
@@ -53,8 +53,8 @@ namespace IOGConcurrentCollectionTest
             var thread2 = new Thread( testThread2.Execute );
             var thread3 = new Thread( testThread3.Execute );
 
-            for ( int i=0;i<numThreads2;i++ )
-                threads2[i] = new Thread( testThreads2[i].Execute );
+            for ( int i=0;i<numThreads4;i++ )
+                threads4[i] = new Thread( testThreads4[i].Execute );
 
             for( int i=0;i<numThreads1;i++ )
                 threads1[i].Start();
@@ -62,8 +62,8 @@ namespace IOGConcurrentCollectionTest
             thread2.Start();
             thread3.Start();
 
-            for ( int i=0;i<numThreads2;i++ )
-                threads2[i].Start();
+            for ( int i=0;i<numThreads4;i++ )
+                threads4[i].Start();
 
             // Runs until the user presses Enter.
             Console.ReadLine();
@@ -76,8 +76,8 @@ namespace IOGConcurrentCollectionTest
             testThread2.Abort();
             testThread3.Abort();
 
-            for ( int i = 0; i < numThreads2; i++ )
-                testThreads2[i].Abort();
+            for ( int i = 0; i < numThreads4; i++ )
+                testThreads4[i].Abort();
 
             for ( int i=0;i<numThreads1;i++ )
                 threads1[i].Join();
@@ -85,8 +85,8 @@ namespace IOGConcurrentCollectionTest
             thread2.Join();
             thread3.Join();
 
-            for ( int i=0;i<numThreads2;i++ )
-                threads2[i].Join();
+            for ( int i=0;i<numThreads4;i++ )
+                threads4[i].Join();
         }
     }
 }
